@@ -119,7 +119,7 @@ namespace LethalClawMachine.Machine
         private static Vector3 SnapPositionToGround(Vector3 pos)
         {
             Vector3 rayOrigin = pos + Vector3.up * 0.6f;
-            if (Physics.Raycast(rayOrigin, Vector3.down, out RaycastHit hit, 3.0f, ~0, QueryTriggerInteraction.Ignore))
+            if (UnityEngine.Physics.Raycast(rayOrigin, Vector3.down, out RaycastHit hit, 3.0f, ~0, QueryTriggerInteraction.Ignore))
             {
                 pos.y = hit.point.y;
             }
