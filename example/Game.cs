@@ -160,16 +160,16 @@ namespace Example
             var items = new List<Item>();
             (string Name, int Min, int Max, float Weight, float Size)[] table =
             {
-                ("Whoopie cushion", 6, 20, 1.0f, 0.3f),
+                ("Whoopie cushion", 6, 20, 1.0f, 0.25f),
                 ("Rubber ducky", 8, 30, 1.0f, 0.25f),
-                ("Mug", 10, 40, 1.05f, 0.3f),
-                ("Gift", 20, 40, 1.0f, 0.35f),
-                ("Airhorn", 50, 80, 1.0f, 0.35f),
-                ("Brass bell", 50, 90, 1.1f, 0.3f),
-                ("Toy robot", 60, 110, 1.12f, 0.4f),
-                ("Painting", 60, 120, 1.2f, 0.4f),
-                ("Fancy lamp", 60, 130, 1.2f, 0.4f),
-                ("Gold bar", 100, 210, 1.27f, 0.25f),
+                ("Mug", 10, 40, 1.05f, 0.2f),
+                ("Gift", 20, 40, 1.0f, 0.3f),
+                ("Airhorn", 50, 80, 1.0f, 0.25f),
+                ("Brass bell", 50, 90, 1.1f, 0.2f),
+                ("Toy robot", 60, 110, 1.12f, 0.3f),
+                ("Painting", 60, 120, 1.2f, 0.3f),
+                ("Fancy lamp", 60, 130, 1.2f, 0.25f),
+                ("Gold bar", 100, 210, 1.27f, 0.2f),
                 ("Kitchen knife", 30, 60, 1.0f, 0.3f)
             };
             foreach (var row in table)
@@ -187,7 +187,7 @@ namespace Example
                     minValue = row.Min,
                     maxValue = row.Max,
                     weight = row.Weight,
-                    verticalOffset = row.Size * 0.5f,
+                    verticalOffset = row.Size * 0.2f,
                     twoHanded = row.Name == "Painting"
                 };
                 GrabbableObject grabbable = row.Name == "Gift" ? prefab.AddComponent<GiftBoxItem>() : prefab.AddComponent<GrabbableObject>();
@@ -221,7 +221,7 @@ namespace Example
             return player;
         }
 
-        private static dynamic[] Machines()
+        public static dynamic[] Machines()
         {
             return UnityEngine.Object.FindObjectsOfType<MonoBehaviour>().Where(b => b.GetType().Name == "ClawMachineController").ToArray<dynamic>();
         }
