@@ -26,8 +26,14 @@ namespace Tests
         public Session(int seed = 1, bool client = false, bool casino = true, string config = null)
         {
             PlayerLoop.Reset();
-            // Patches of an earlier start's copy of the plugin would run beside this one's.
-            new Harmony("tests").UnpatchAll();
+            // Patches of an earlier start's copy of the plugin would run beside this one's. They are
+            // removed by owner: every copy has the same module id, which Harmony uses to find a
+            // patch method again, so removing by method can miss them.
+            var harmony = new Harmony("tests");
+            foreach (System.Reflection.MethodBase original in Harmony.GetAllPatchedMethods().ToList())
+            {
+                harmony.Unpatch(original, HarmonyPatchType.All, "*");
+            }
             Root = Path.Combine(Path.GetTempPath(), "claw-tests", Guid.NewGuid().ToString("N"));
             string plugins = Path.Combine(Root, "BepInEx", "plugins");
             Directory.CreateDirectory(plugins);
