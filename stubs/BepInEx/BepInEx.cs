@@ -74,7 +74,6 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
-        public string Location { get; internal set; }
     }
 
     /// <summary>
@@ -110,7 +109,7 @@ namespace BepInEx.Bootstrap
                 foreach (Type type in Assembly.LoadFile(dll).GetTypes().Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && !t.IsAbstract))
                 {
                     BepInPlugin metadata = type.GetCustomAttribute<BepInPlugin>();
-                    PluginInfos[metadata.GUID] = new PluginInfo { Metadata = metadata, Location = dll };
+                    PluginInfos[metadata.GUID] = new PluginInfo { Metadata = metadata };
                     types[metadata.GUID] = type;
                 }
             }
@@ -148,16 +147,14 @@ namespace BepInEx.Logging
     /// </summary>
     public class ManualLogSource
     {
+        private readonly string _sourceName;
+
         public ManualLogSource(string sourceName)
         {
-            SourceName = sourceName;
+            _sourceName = sourceName;
         }
 
-        public string SourceName { get; }
-
-        public void LogInfo(object data) => Console.WriteLine($"[Info:{SourceName}] {data}");
-        public void LogWarning(object data) => Console.WriteLine($"[Warning:{SourceName}] {data}");
-        public void LogError(object data) => Console.WriteLine($"[Error:{SourceName}] {data}");
+        public void LogInfo(object data) => Console.WriteLine($"[Info:{_sourceName}] {data}");
     }
 }
 
@@ -173,7 +170,7 @@ namespace BepInEx.Configuration
             Value = value;
         }
 
-        public T Value { get; set; }
+        public T Value { get; }
     }
 
     /// <summary>

@@ -25,8 +25,6 @@ namespace Unity.Netcode
         public static NetworkManager Singleton { get; private set; }
 
         public bool IsServer { get; private set; }
-        public bool IsClient { get; private set; }
-        public bool IsHost => IsServer && IsClient;
         public bool IsListening { get; private set; }
         public ulong LocalClientId { get; private set; }
         public CustomMessagingManager CustomMessagingManager { get; } = new CustomMessagingManager();
@@ -39,7 +37,7 @@ namespace Unity.Netcode
 
         public bool StartHost()
         {
-            IsServer = IsClient = IsListening = true;
+            IsServer = IsListening = true;
             LocalClientId = ServerClientId;
             return true;
         }
@@ -49,14 +47,14 @@ namespace Unity.Netcode
         /// </summary>
         public bool StartClient()
         {
-            IsClient = IsListening = true;
+            IsListening = true;
             LocalClientId = 1;
             return true;
         }
 
         public void Shutdown()
         {
-            IsServer = IsClient = IsListening = false;
+            IsServer = IsListening = false;
         }
     }
 
@@ -153,7 +151,7 @@ namespace Unity.Netcode
     /// <summary>
     /// Reads unmanaged values in the order they were written.
     /// </summary>
-    public class FastBufferReader : IDisposable
+    public class FastBufferReader
     {
         private readonly byte[] _buffer;
         private int _position;
@@ -175,10 +173,6 @@ namespace Unity.Netcode
             }
             _position += sizeof(T);
         }
-
-        public void Dispose()
-        {
-        }
     }
 
     /// <summary>
@@ -187,13 +181,11 @@ namespace Unity.Netcode
     public class NetworkObject : MonoBehaviour
     {
         public ulong NetworkObjectId { get; private set; }
-        public bool IsSpawned { get; private set; }
 
         public void Spawn(bool destroyWithScene = false)
         {
             NetworkSpawnManager spawnManager = NetworkManager.Singleton.SpawnManager;
             NetworkObjectId = ++spawnManager.LastId;
-            IsSpawned = true;
             spawnManager.SpawnedObjects[NetworkObjectId] = this;
         }
     }

@@ -11,25 +11,24 @@ namespace UnityEngine
     public class AudioClip : Object
     {
         private float[] _data;
+        private int _channels;
 
         public int samples { get; private set; }
-        public int channels { get; private set; }
-        public int frequency { get; private set; }
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
-            return new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, _data = new float[lengthSamples * channels] };
+            return new AudioClip { name = name, samples = lengthSamples, _channels = channels, _data = new float[lengthSamples * channels] };
         }
 
         public bool SetData(float[] data, int offsetSamples)
         {
-            Array.Copy(data, 0, _data, offsetSamples * channels, Math.Min(data.Length, _data.Length - (offsetSamples * channels)));
+            Array.Copy(data, 0, _data, offsetSamples * _channels, Math.Min(data.Length, _data.Length - (offsetSamples * _channels)));
             return true;
         }
 
         public bool GetData(float[] data, int offsetSamples)
         {
-            Array.Copy(_data, offsetSamples * channels, data, 0, Math.Min(data.Length, _data.Length - (offsetSamples * channels)));
+            Array.Copy(_data, offsetSamples * _channels, data, 0, Math.Min(data.Length, _data.Length - (offsetSamples * _channels)));
             return true;
         }
     }

@@ -61,7 +61,6 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Vector3 point { get; internal set; }
-        public float distance { get; internal set; }
         public Collider collider { get; internal set; }
     }
 
@@ -180,7 +179,7 @@ namespace UnityEngine
                 if (enter >= 0f && enter <= exit && enter <= nearest)
                 {
                     nearest = enter;
-                    hitInfo = new RaycastHit { point = origin + (dir * enter), distance = enter, collider = collider };
+                    hitInfo = new RaycastHit { point = origin + (dir * enter), collider = collider };
                 }
             }
             return hitInfo.collider != null;

@@ -23,9 +23,7 @@ namespace UnityEngine
 {
     public enum LightType
     {
-        Spot,
-        Directional,
-        Point
+        Point = 2
     }
 
     public enum TextAnchor
