@@ -259,6 +259,7 @@ namespace Example
             GrabbableObject grabbable = held.GetComponent<GrabbableObject>();
             grabbable.SetScrapValue(value);
             grabbable.isHeld = true;
+            grabbable.playerHeldBy = _player;
             _player.ItemSlots[_player.currentItemSlot] = grabbable;
             _player.currentlyHeldObjectServer = grabbable;
         }

@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Text.RegularExpressions;
+using GameNetcodeStuff;
 using UnityEngine;
 using Xunit;
 
@@ -29,12 +30,16 @@ namespace Tests
         public void TheHostAppliesAndRelaysEachClientMessageToEveryone()
         {
             using var session = new Session();
+            session.Run("land 3", "hold Mug 40");
+            GrabbableObject mug = Session.Player.currentlyHeldObjectServer;
+            Session.Player.currentlyHeldObjectServer = null;
+            mug.playerHeldBy = new GameObject("Player 1").AddComponent<PlayerControllerB>();
+            mug.playerHeldBy.playerClientId = 1;
             string sent = session.Run(
-                "land 3",
                 "recv LethalClawMachine_Occupancy i:0 u:1",
                 "recv LethalClawMachine_Deposit i:1 i:15",
                 "recv LethalClawMachine_ClawMirror i:2 f:0.3 f:0.2 f:0.14 f:16 b:0",
-                "recv LethalClawMachine_SyncScrapValue u:99 i:5 f:0 v:0,0,0",
+                "recv LethalClawMachine_SyncScrapValue u:1 i:5 f:0 v:0,0,0",
                 "sent");
 
             Assert.Equal(
@@ -45,6 +50,14 @@ namespace Tests
             Vector2 claw = Session.Machine(2).Refs.Claw.CurrentXZ;
             Assert.InRange(claw.x, 0.06f, 0.29f);
             Assert.InRange(claw.y, 0.01f, 0.19f);
+            Assert.Equal(5, mug.scrapValue);
+
+            // A client's payment only lowers the value of scrap that its own player holds.
+            session.Run("recv LethalClawMachine_SyncScrapValue u:1 i:5000 f:0 v:0,0,0");
+            mug.playerHeldBy = Session.Player;
+            session.Run("recv LethalClawMachine_SyncScrapValue u:1 i:2 f:0 v:0,0,0");
+            Assert.Equal(5, mug.scrapValue);
+            Assert.DoesNotContain("SyncScrapValue", session.Run("sent"));
         }
 
         [Fact]
@@ -54,14 +67,20 @@ namespace Tests
             string output = session.Run(
                 "land 3",
                 "credits 100",
-                "recv LethalClawMachine_SpawnWonScrap i:0 i:9 i:5000 v:-25,-1.6,14 f:-2.6",
+                // Not playing machine 0, then a knife that machine 2 doesn't stock: both refused.
+                "recv LethalClawMachine_SpawnWonScrap i:0 i:0 i:50 v:-25,-1.6,14 f:-2.6",
+                "recv LethalClawMachine_Occupancy i:2 u:1",
+                "recv LethalClawMachine_SpawnWonScrap i:2 i:10 i:50 v:-25,-1.6,14 f:-2.6",
+                "recv LethalClawMachine_SpawnWonScrap i:2 i:9 i:5000 v:90,90,90 f:50",
                 "recv LethalClawMachine_DeductCredits i:30",
                 "recv LethalClawMachine_DeductCredits i:0",
                 "wait 1",
                 "status");
 
+            Assert.Single(Regex.Matches(output, "Spawned miniature"));
             Assert.Contains("Spawned miniature won claw prize: Gold bar (value: 2000)", output);
-            Assert.Matches(@"scrap: Gold bar worth 2000 \(object 1\) at \(.+\), scale 0\.48", output);
+            // At machine 2's pickup bay, not where the client said.
+            Assert.Matches(@"scrap: Gold bar worth 2000 \(object 1\) at \(-25\.\d\d, -2\.5\d, 1[67]\.\d\d\), scale 0\.48", output);
             Assert.Contains("credits: 70", output);
         }
 
@@ -69,7 +88,7 @@ namespace Tests
         public void AWonGiftBoxIsFilledOnTheHostWithASurpriseWorthAtLeastThePrize()
         {
             using var session = new Session();
-            session.Run("land 3");
+            session.Run("land 3", "recv LethalClawMachine_Occupancy i:0 u:1");
             for (int i = 0; i < 6; i++)
             {
                 session.Run("recv LethalClawMachine_SpawnWonScrap i:0 i:3 i:150 v:-25,-1.6,14 f:-2.6");

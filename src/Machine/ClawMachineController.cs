@@ -162,7 +162,7 @@ namespace LethalClawMachine.Machine
                 // groups gets the first group's adjustment.
                 float avgValue = (it.minValue + it.maxValue) * 0.5f;
                 if (lowerName.Contains("gold bar") || lowerName.Contains("cash register") || lowerName.Contains("wedding ring") 
-                    || lowerName.Contains("ring") || lowerName.Contains("fancy lamp") || lowerName.Contains("painting") 
+                    || (lowerName.Contains("ring") && !lowerName.Contains("steering")) || lowerName.Contains("fancy lamp") || lowerName.Contains("painting") 
                     || lowerName.Contains("perfume") || lowerName.Contains("chalice") || lowerName.Contains("golden cup")
                     || lowerName.Contains("apparatus") || lowerName.Contains("zed dog") || lowerName.Contains("ruby"))
                 {
@@ -760,6 +760,12 @@ namespace LethalClawMachine.Machine
             Vector2 cxz = Refs.Claw.CurrentXZ;
             ClawMachineManager.SendClawMirrorState(MachineIndex, cxz.x, cxz.y, Refs.Claw.CurrentCableLength, Refs.Claw.ProngOpenAngle, (byte)Refs.Claw.State);
         }
+
+        /// <summary>
+        /// True when that client is playing here and the item is one this tier stocks, as for any
+        /// prize of theirs that reaches the chute.
+        /// </summary>
+        public bool CanAwardPrize(ulong clientId, int itemListIndex) => _activeClientId == clientId && _tierItemIndices.Contains(itemListIndex);
 
         public void ApplyRemoteOccupancy(ulong clientId)
         {

@@ -181,10 +181,16 @@ namespace LethalClawMachine.Machine
             reader.ReadValueSafe(out Vector3 spawnPos);
             reader.ReadValueSafe(out float machineFloorY);
 
+            // Only the client playing that machine wins, only scrap that its tier stocks, and the
+            // prize comes out of that machine's own pickup bay.
+            if (machineIndex < 0 || machineIndex >= _machines.Count || _machines[machineIndex] == null
+                || !_machines[machineIndex].CanAwardPrize(senderClientId, itemListIndex)) return;
+            ClawMachineController machine = _machines[machineIndex];
+
             // Server cheat validation: clamp value to max allowed (2000)
             scrapValue = Mathf.Clamp(scrapValue, 1, 2000);
 
-            ServerSpawnScrap(itemListIndex, scrapValue, spawnPos, machineFloorY);
+            ServerSpawnScrap(itemListIndex, scrapValue, machine.Refs.PrizePickupSpawnPoint.position, machine.transform.position.y);
         }
 
         private static void ServerSpawnScrap(int itemListIndex, int scrapValue, Vector3 spawnPos, float machineFloorY)
@@ -299,6 +305,9 @@ namespace LethalClawMachine.Machine
             reader.ReadValueSafe(out float scaleMultiplier);
             reader.ReadValueSafe(out Vector3 landingPos);
 
+            if (NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer && senderClientId != NetworkManager.ServerClientId
+                && !IsClientPaymentRemainder(senderClientId, networkObjectId, newScrapValue)) return;
+
             if (NetworkManager.Singleton != null && NetworkManager.Singleton.SpawnManager.SpawnedObjects.TryGetValue(networkObjectId, out NetworkObject netObj))
             {
                 GrabbableObject grabbable = netObj.GetComponent<GrabbableObject>();
@@ -330,6 +339,18 @@ namespace LethalClawMachine.Machine
             {
                 SendScrapValueUpdate(networkObjectId, newScrapValue, scaleMultiplier, landingPos);
             }
+        }
+
+        /// <summary>
+        /// A client changes a value only by paying with scrap that its own player holds, which
+        /// lowers the value and leaves at least 1.
+        /// </summary>
+        private static bool IsClientPaymentRemainder(ulong senderClientId, ulong networkObjectId, int newScrapValue)
+        {
+            if (!NetworkManager.Singleton.SpawnManager.SpawnedObjects.TryGetValue(networkObjectId, out NetworkObject netObj)) return false;
+            GrabbableObject held = netObj.GetComponent<GrabbableObject>();
+            return held != null && held.playerHeldBy != null && held.playerHeldBy.playerClientId == senderClientId
+                && newScrapValue >= 1 && newScrapValue <= held.scrapValue;
         }
 
         /// <summary>

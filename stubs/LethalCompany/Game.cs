@@ -149,13 +149,14 @@ public class Terminal : NetworkBehaviour
 }
 
 /// <summary>
-/// A physical item: its value, and its fall to the floor.
+/// A physical item: its value, who holds it, and its fall to the floor.
 /// </summary>
 public class GrabbableObject : NetworkBehaviour
 {
     public Item itemProperties;
     public int scrapValue;
     public bool isHeld;
+    public PlayerControllerB playerHeldBy;
     public Vector3 startFallingPosition;
     public Vector3 targetFloorPosition;
     public float fallTime = 1f;
