@@ -10,10 +10,9 @@ namespace LethalClawMachine.Patches;
 internal static class RoundManagerPatches
 {
     /// <summary>
-    /// Must match StartOfRoundPatches.CompanyMoonLevelId and the literal in GiftBoxItemPatches, or
-    /// spawning and the gift box fix will check different levels.
+    /// The Company moon's level id, which spawning and the gift box fix check.
     /// </summary>
-    private const int CompanyMoonLevelId = 3;
+    internal const int CompanyMoonLevelId = 3;
 
     // Runs on every client for every level change. Spawn only when arriving
     // at the Company moon; despawn at all other moons.
@@ -49,8 +48,6 @@ internal static class RoundManagerPatches
 [HarmonyPatch(typeof(StartOfRound))]
 internal static class StartOfRoundPatches
 {
-    private const int CompanyMoonLevelId = 3;
-
     // Late joiners load the level directly, which may not fire the round-manager
     // generation hook for them, so they rely on this ship-landed hook too.
     [HarmonyPatch("OnShipLandedMiscEvents")]
@@ -62,7 +59,7 @@ internal static class StartOfRoundPatches
             return;
         }
 
-        if (__instance.currentLevel.levelID == CompanyMoonLevelId)
+        if (__instance.currentLevel.levelID == RoundManagerPatches.CompanyMoonLevelId)
         {
             // This can run after the round-manager hook has already spawned machines on the same
             // visit.
@@ -104,7 +101,7 @@ internal static class GiftBoxItemPatches
     private static void OnOpenGiftBoxClientRpc(NetworkObjectReference netObjectRef, Vector3 startFallingPos)
     {
         if (StartOfRound.Instance == null || StartOfRound.Instance.currentLevel == null ||
-            StartOfRound.Instance.currentLevel.levelID != 3)
+            StartOfRound.Instance.currentLevel.levelID != RoundManagerPatches.CompanyMoonLevelId)
         {
             return;
         }
