@@ -38,7 +38,7 @@ public static class ClawMachineBuilder
         // Base collision comes from this hidden box, not BaseCabinet. It spans Y 0 to 1.18, while
         // the visible cabinet spans 0 to 1.52, and it is 0.02 narrower on X and Z.
         GameObject baseLowerCollider = CreateBox("BaseLowerCollider", root.transform, new Vector3(0f, 0.59f, 0f), new Vector3(1.38f, 1.18f, 1.14f), bodyMat, true);
-        ((Renderer)baseLowerCollider.GetComponent<MeshRenderer>()).enabled = false;
+        baseLowerCollider.GetComponent<MeshRenderer>().enabled = false;
         CreateBox("FrontPanel", root.transform, new Vector3(0.16f, 0.75f, -0.592f), new Vector3(0.96f, 1.174f, 0.02f), accentMat, false);
         CreateBox("PickupBayFrame", root.transform, new Vector3(-0.43f, 0.73f, -0.592f), new Vector3(0.42f, 0.44f, 0.02f), railMat, false);
         CreateBox("PickupBayInterior", root.transform, new Vector3(-0.43f, 0.73f, -0.606f), new Vector3(0.36f, 0.38f, 0.01f), bodyMat, false);
@@ -66,7 +66,7 @@ public static class ClawMachineBuilder
         // CreatePrimitive adds a collider, which is removed here the same way CreateBox does.
         // Destroy takes effect at the end of the frame.
         Object.Destroy(joystickBallGo.GetComponent<Collider>());
-        ((Renderer)joystickBallGo.GetComponent<MeshRenderer>()).sharedMaterial = glowMat;
+        joystickBallGo.GetComponent<MeshRenderer>().sharedMaterial = glowMat;
 
         CreateCylinder("DropButtonRim", upperT, new Vector3(0.18f, 0.935f, -0.69f), new Vector3(0.11f, 0.015f, 0.11f), railMat, false);
         GameObject dropButtonVisual = CreateCylinder("DropButtonCap", upperT, new Vector3(0.18f, 0.955f, -0.69f), new Vector3(0.085f, 0.02f, 0.085f), neonMat, false);

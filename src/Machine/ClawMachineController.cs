@@ -422,7 +422,7 @@ namespace LethalClawMachine.Machine
             }
 
             PlaySfx(ClawSoundBank.CoinInsert, 0.9f);
-            _statusBanner = $"MOVE: [W A S D]   |   DROP CLAW: [SPACE / CLICK]";
+            _statusBanner = "MOVE: [W A S D]   |   DROP CLAW: [SPACE / CLICK]";
 
             Refs.Claw.BeginAiming(_activeLuckiness);
             // Sent last, so the other clients mark the cabinet busy only after the local setup is

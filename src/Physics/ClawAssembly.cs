@@ -258,8 +258,8 @@ namespace LethalClawMachine.Physics
                 // Balance distance and accuracy penalty measured from prong center
                 Vector3 closestPointOnPrize = hits[i].ClosestPoint(spherePos);
 
-                Vector3 localHubCenter = base.transform.InverseTransformPoint(spherePos);
-                Vector3 localPrizeCenter = base.transform.InverseTransformPoint(closestPointOnPrize);
+                Vector3 localHubCenter = transform.InverseTransformPoint(spherePos);
+                Vector3 localPrizeCenter = transform.InverseTransformPoint(closestPointOnPrize);
 
                 float distanceXZ = Vector2.Distance(new Vector2(localHubCenter.x, localHubCenter.z), new Vector2(localPrizeCenter.x, localPrizeCenter.z));
                 float distanceY = Mathf.Abs(localHubCenter.y - localPrizeCenter.y);
