@@ -281,7 +281,7 @@ namespace LethalClawMachine.Physics
                 _grabCenterAccuracy = Mathf.Clamp01(1f - (bestScore / Mathf.Max(0.08f, grabRadius + 0.04f)));
 
                 // Weight resistance: heavier prizes reduce the effective grip
-                float baseShapeResistance = Mathf.Lerp(-0.08f, TopCableLength, bestPrize.NormalizedWeight);
+                float baseShapeResistance = Mathf.Lerp(-0.08f, 0.14f, bestPrize.NormalizedWeight);
 
                 // Luck assistance strengthens the claw grip
                 float activeEffectiveGrip = Mathf.Clamp01(_tier.BaseGripStrength - baseShapeResistance + (_activeLuckiness * ClawConfig.LuckyPipeGripBonus.Value));
