@@ -475,12 +475,12 @@ public static class ClawMachineBuilder
     private static Material CreateGlassMat(Color tint)
     {
         // The presence of _SurfaceType below decides which transparency setup is applied.
-        Shader hdrpUnlit = Shader.Find("HDRP/Unlit");
-        if (hdrpUnlit == null)
+        Shader shader = Shader.Find("HDRP/Unlit");
+        if (shader == null)
         {
-            hdrpUnlit = FindLitShader();
+            shader = FindLitShader();
         }
-        Material mat = new Material(hdrpUnlit);
+        Material mat = new Material(shader);
         mat.color = tint;
         if (mat.HasProperty("_UnlitColor"))
         {

@@ -226,14 +226,14 @@ namespace LethalClawMachine.Machine
         private void StockInitialPrizes()
         {
             // The configured count is held to 4..24 prizes.
-            int requestedDensity = Mathf.Clamp(ClawConfig.PrizesPerMachine.Value, 4, 24);
-            for (int i = 0; i < requestedDensity; i++)
+            int prizeCount = Mathf.Clamp(ClawConfig.PrizesPerMachine.Value, 4, 24);
+            for (int i = 0; i < prizeCount; i++)
             {
                 SpawnOnePhysicalPrize(i);
             }
         }
 
-        private void SpawnOnePhysicalPrize(int seedOffset = 0)
+        private void SpawnOnePhysicalPrize(int stackIndex = 0)
         {
             if (_tierItemIndices.Count == 0 || StartOfRound.Instance == null) return;
 
@@ -248,7 +248,7 @@ namespace LethalClawMachine.Machine
             GameObject prizeObj = new GameObject("ClawPrize_" + scrapData.itemName);
             prizeObj.transform.SetParent(Refs.PrizesContainer, false);
 
-            Vector3 spawnPos = PickSafePitSpawnPos(seedOffset);
+            Vector3 spawnPos = PickSafePitSpawnPos(stackIndex);
             prizeObj.transform.localPosition = spawnPos;
             prizeObj.transform.localRotation = Random.rotation;
 
@@ -261,7 +261,7 @@ namespace LethalClawMachine.Machine
         /// Picks a local spawn point above the pit, away from the region where x &lt; -0.06 and z
         /// &lt; 0.04. If 25 tries all land there, a fixed point is used.
         /// </summary>
-        private Vector3 PickSafePitSpawnPos(int seedOffset)
+        private Vector3 PickSafePitSpawnPos(int stackIndex)
         {
             for (int attempt = 0; attempt < 25; attempt++)
             {
@@ -269,10 +269,10 @@ namespace LethalClawMachine.Machine
                 float lz = Random.Range(-0.38f, 0.40f);
                 if (lx < -0.06f && lz < 0.04f) continue;
 
-                // seedOffset % 3 stacks prizes in three height layers 0.11 apart. For example,
-                // seedOffset 5 gives layer 2, so y is 1.28 to 1.31.
-                float laneTier = (seedOffset % 3) * 0.11f;
-                float ly = 1.06f + laneTier + Random.Range(0f, 0.03f);
+                // stackIndex % 3 stacks prizes in three height layers 0.11 apart. For example,
+                // stackIndex 5 gives layer 2, so y is 1.28 to 1.31.
+                float layerHeight = (stackIndex % 3) * 0.11f;
+                float ly = 1.06f + layerHeight + Random.Range(0f, 0.03f);
                 return new Vector3(lx, ly, lz);
             }
             return new Vector3(0.24f, 1.12f, 0.16f);

@@ -305,10 +305,10 @@ namespace LethalClawMachine.Physics
                     SetProngCollisionIgnored(GrabbedPrize, true);
 
                     // Store spring offset anchor centered inside the prong grip node
-                    Vector3 currentWorldRelative = GrabCenterPoint.InverseTransformPoint(GrabbedPrize.transform.position);
+                    Vector3 currentLocalOffset = GrabCenterPoint.InverseTransformPoint(GrabbedPrize.transform.position);
                     // The blend weight toward the fixed anchor is 0.65 with no luck and 0.90 with
                     // full luck.
-                    _grabbedLocalOffset = Vector3.Lerp(currentWorldRelative, new Vector3(0f, -0.020f, 0f), 0.65f + (_activeLuckiness * 0.25f));
+                    _grabbedLocalOffset = Vector3.Lerp(currentLocalOffset, new Vector3(0f, -0.020f, 0f), 0.65f + (_activeLuckiness * 0.25f));
 
                     OnPrizeGrabbed?.Invoke(GrabbedPrize);
                 }

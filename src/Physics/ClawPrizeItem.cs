@@ -259,10 +259,10 @@ namespace LethalClawMachine.Physics
 
             // Tolerances are 0.15 beyond the pit sideways, 0.65 below its centre and 1.5 above.
             bool outsideXZ = Mathf.Abs(delta.x) > (_pitHalfExtents.x + 0.15f) || Mathf.Abs(delta.z) > (_pitHalfExtents.z + 0.15f);
-            bool falledBelow = localPos.y < (_pitCenterLocal.y - 0.65f);
+            bool fellBelow = localPos.y < (_pitCenterLocal.y - 0.65f);
             bool roseAbove = localPos.y > (_pitCenterLocal.y + 1.5f);
 
-            if (outsideXZ || falledBelow || roseAbove)
+            if (outsideXZ || fellBelow || roseAbove)
             {
                 // The range -0.4..0.6 of the half extents leans toward the positive side. A
                 // half-width of 0.5 gives -0.2..0.3.
