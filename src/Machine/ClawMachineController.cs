@@ -248,8 +248,7 @@ namespace LethalClawMachine.Machine
             GameObject prizeObj = new GameObject("ClawPrize_" + scrapData.itemName);
             prizeObj.transform.SetParent(Refs.PrizesContainer, false);
 
-            Vector3 spawnPos = PickSafePitSpawnPos(stackIndex);
-            prizeObj.transform.localPosition = spawnPos;
+            prizeObj.transform.localPosition = PickSafePitSpawnPos(stackIndex);
             prizeObj.transform.localRotation = Random.rotation;
 
             ClawPrizeItem prizeComp = prizeObj.AddComponent<ClawPrizeItem>();

@@ -392,8 +392,7 @@ namespace LethalClawMachine.Machine
             Terminal terminal = UnityEngine.Object.FindObjectOfType<Terminal>();
             if (terminal == null) return;
 
-            int current = terminal.groupCredits;
-            int newCredits = Mathf.Max(0, current - amount);
+            int newCredits = Mathf.Max(0, terminal.groupCredits - amount);
 
             terminal.SyncGroupCreditsServerRpc(newCredits, terminal.numberOfItemsInDropship);
         }
